@@ -193,7 +193,7 @@ internal static class Program
             // The returned buffer also holds the strings the pointer fields refer to, so the
             // struct is copied out before the buffer is freed; PrinterName and PortName must not
             // be read after this method returns.
-            info = (T)Marshal.PtrToStructure(buffer, typeof(T));
+            info = Marshal.PtrToStructure<T>(buffer);
             return true;
         }
         finally { Marshal.FreeHGlobal(buffer); }
